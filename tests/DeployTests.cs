@@ -10,7 +10,7 @@ public class DeployTests
 {
     private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PC-Setup-Deploy.exe");
 
-    private static string EmptyFolder()
+    internal static string EmptyFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "deploy-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
