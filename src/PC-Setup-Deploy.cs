@@ -107,7 +107,6 @@ internal class Deploy
             // folder permissions change.
             byte[] setupBytes = Payload();
             LocalInstall.Prepare();
-            string machineFolder = @"C:\PRILEDORUtils\PCPrepUtil";
             string machineSetup = LocalInstall.Target;
             staging = LocalInstall.Stage();
             string source = Path.Combine(staging, "PC-Setup.exe");
@@ -121,7 +120,7 @@ internal class Deploy
             string shortcutSource = Path.Combine(staging, "PC Setup.lnk");
             // The link is saved inside the staging folder and then copied, so the desktop only
             // receives a finished file.
-            Shortcut(shortcutSource, machineSetup, machineFolder);
+            Shortcut(shortcutSource, machineSetup, LocalInstall.Folder);
             string shortcut = Path.Combine(desktop, "PC Setup.lnk");
             // An existing desktop entry that is a reparse point is refused rather than overwritten
             // through.
