@@ -11,8 +11,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 internal class Deploy
@@ -162,14 +164,14 @@ internal class LocalInstall
     public static void SecureDirectory(string p, bool users)
     {
         NoLink(p);
-        System.Security.AccessControl.DirectorySecurity security = new System.Security.AccessControl.DirectorySecurity();
+        DirectorySecurity security = new DirectorySecurity();
         // Turns off inheritance and drops inherited rules, so only the rules added below apply.
         security.SetAccessRuleProtection(true, false);
         security.SetOwner(new SecurityIdentifier("S-1-5-32-544"));
         // The first two SIDs always get full control; the third gets read-and-execute and is added
         // only when users is true.
         foreach (string sid in new[] { "S-1-5-18", "S-1-5-32-544", "S-1-5-32-545" })
-            if (sid != "S-1-5-32-545" || users) security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new SecurityIdentifier(sid), sid == "S-1-5-32-545" ? System.Security.AccessControl.FileSystemRights.ReadAndExecute : System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
+            if (sid != "S-1-5-32-545" || users) security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid), sid == "S-1-5-32-545" ? FileSystemRights.ReadAndExecute : FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
         // CreateDirectory applies the security only to a new folder, so SetAccessControl reapplies
         // it to a folder that already exists.
         Directory.CreateDirectory(p, security);
@@ -195,8 +197,8 @@ internal class LocalInstall
         string sortable = @"\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}";
         // Equal versions fall back to an ordinal comparison of the first timestamp-shaped text in
         // each product version label.
-        return string.CompareOrdinal(System.Text.RegularExpressions.Regex.Match(incomingLabel ?? "", sortable).Value,
-            System.Text.RegularExpressions.Regex.Match(currentLabel ?? "", sortable).Value);
+        return string.CompareOrdinal(Regex.Match(incomingLabel ?? "", sortable).Value,
+            Regex.Match(currentLabel ?? "", sortable).Value);
     }
     /// <summary>
     /// The digest keeps its dashes; it is only compared with other results of this method,
