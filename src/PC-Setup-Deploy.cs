@@ -159,11 +159,11 @@ internal class LocalInstall
     /// Same check as Deploy.NoLink but also covers files, which Prepare and TryInstall need for
     /// Target.
     /// </summary>
-    public static void NoLink(string p) { if ((File.Exists(p) || Directory.Exists(p)) && (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new IOException("Refusing redirected path: " + p); }
+    public static void NoLink(string path) { if ((File.Exists(path) || Directory.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("Refusing redirected path: " + path); }
 
-    public static void SecureDirectory(string p, bool users)
+    public static void SecureDirectory(string path, bool users)
     {
-        NoLink(p);
+        NoLink(path);
         DirectorySecurity security = new DirectorySecurity();
         // Turns off inheritance and drops inherited rules, so only the rules added below apply.
         security.SetAccessRuleProtection(true, false);
@@ -174,14 +174,14 @@ internal class LocalInstall
             if (sid != "S-1-5-32-545" || users) security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid), sid == "S-1-5-32-545" ? FileSystemRights.ReadAndExecute : FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
         // CreateDirectory applies the security only to a new folder, so SetAccessControl reapplies
         // it to a folder that already exists.
-        Directory.CreateDirectory(p, security);
-        Directory.SetAccessControl(p, security);
+        Directory.CreateDirectory(path, security);
+        Directory.SetAccessControl(path, security);
     }
     public static string Stage()
     {
         // A fresh GUID name gives every call its own folder, secured without the read-only rule.
-        string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PRILEDOR-PCPrep-" + Guid.NewGuid().ToString("N"));
-        SecureDirectory(p, false); return p;
+        string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PRILEDOR-PCPrep-" + Guid.NewGuid().ToString("N"));
+        SecureDirectory(path, false); return path;
     }
     public static void Prepare()
     {
